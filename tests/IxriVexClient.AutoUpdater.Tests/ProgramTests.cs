@@ -37,10 +37,10 @@ namespace Client.AutoUpdater.Tests
             File.Copy(Path.Combine(AppContext.BaseDirectory, ClientName), Path.Combine(_installationPath, ClientName));
             File.WriteAllText(Path.Combine(_installationPath, "version.txt"), "1.0");
 
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            int number = ((IPEndPoint)port.LocalEndpoint).Port;
-            port.Stop();
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int number = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
             _downloadUrl = $"http://127.0.0.1:{number}/update.zip";
             _listener.Prefixes.Add($"http://127.0.0.1:{number}/");
             _listener.Start();
@@ -71,8 +71,9 @@ namespace Client.AutoUpdater.Tests
             Assert.Equal("2.0", File.ReadAllText(Path.Combine(_installationPath, "version.txt")));
             Assert.Equal("new", File.ReadAllText(Path.Combine(_installationPath, "data", "new.txt")));
             Assert.True(client.HasExited);
-            Assert.NotEmpty(Process.GetProcessesByName(ClientName));
-            Assert.DoesNotContain(Process.GetProcessesByName(ClientName), p => p.Id == client.Id);
+            var running = Process.GetProcessesByName(ClientName);
+            Assert.NotEmpty(running);
+            Assert.DoesNotContain(running, p => p.Id == client.Id);
             Assert.False(File.Exists(_installationPath + @"\upgrades\update.zip"));
             Assert.False(Directory.Exists(_installationPath + @"\upgrades\bak\1.0"));
             Assert.Contains("DownloadUrl: " + _downloadUrl, output.ToString());
@@ -175,7 +176,7 @@ namespace Client.AutoUpdater.Tests
 
             var output = new StringBuilder();
             var updater = Process.Start(startInfo);
-            updater.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            updater.OutputDataReceived += (_, e) => output.AppendLine(e.Data);
             updater.BeginOutputReadLine();
             return (updater, output);
         }
@@ -185,9 +186,7 @@ namespace Client.AutoUpdater.Tests
         /// </summary>
         private string ReadLog()
         {
-            string path = Directory.GetFiles(_root).Single(f => Path.GetFileName(f).StartsWith(@"work\autoupdate\updatelog"));
-            using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-            return reader.ReadToEnd();
+            return File.ReadAllText(Directory.GetFiles(_root).Single(f => Path.GetFileName(f).StartsWith(@"work\autoupdate\updatelog")));
         }
     }
 }
