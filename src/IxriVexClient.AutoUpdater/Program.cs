@@ -246,8 +246,7 @@ namespace Client.AutoUpdater
         {
             try
             {
-                DirectoryCopy(_backupPath, _installationPath, true);
-                return true;
+                return DirectoryCopy(_backupPath, _installationPath, true);
             }
             catch (Exception x)
             {
@@ -333,7 +332,10 @@ namespace Client.AutoUpdater
                 _backupPath = _installationPath + @"\upgrades\bak\" + _currentVersion;
 
                 //backup;
-                DirectoryCopy(_installationPath, _backupPath, true);
+                if (!DirectoryCopy(_installationPath, _backupPath, true))
+                {
+                    return false;
+                }
                 Log.Debug("BackUpExistingDir finished");
 
                 return true;
@@ -455,6 +457,7 @@ namespace Client.AutoUpdater
                     file.CopyTo(tempPath, true);
                 }
 
+                bool copied = true;
                 // If copying subdirectories, copy them and their contents to new location.
                 if (copySubDirs)
                 {
@@ -463,13 +466,13 @@ namespace Client.AutoUpdater
                         if (subdir.Name != "upgrades")
                         {
                             string tempPath = Path.Combine(destDirName, subdir.Name);
-                            SubDirectoryCopy(subdir.FullName, tempPath, copySubDirs);
+                            copied &= SubDirectoryCopy(subdir.FullName, tempPath, copySubDirs);
                         }
                     }
                 }
 
                 Log.Debug("DirectoryCopy complete");
-                return true;
+                return copied;
             }
             catch (Exception x)
             {
@@ -485,7 +488,7 @@ namespace Client.AutoUpdater
         /// <param name="sourceDirName"></param>
         /// <param name="destDirName"></param>
         /// <param name="copySubDirs"></param>
-        private static void SubDirectoryCopy(string sourceDirName, string destDirName, bool copySubDirs)
+        private static bool SubDirectoryCopy(string sourceDirName, string destDirName, bool copySubDirs)
         {
             try
             {
@@ -513,6 +516,7 @@ namespace Client.AutoUpdater
                     file.CopyTo(tempPath, true);
                 }
 
+                bool copied = true;
                 // If copying subdirectories, copy them and their contents to new location.
                 if (copySubDirs)
                 {
@@ -521,14 +525,16 @@ namespace Client.AutoUpdater
                         if (subdir.Name != "upgrades")
                         {
                             string tempPath = Path.Combine(destDirName, subdir.Name);
-                            SubDirectoryCopy(subdir.FullName, tempPath, copySubDirs);
+                            copied &= SubDirectoryCopy(subdir.FullName, tempPath, copySubDirs);
                         }
                     }
                 }
+                return copied;
             }
             catch (Exception x)
             {
                 Log.Error($"SubDirectoryCopy error {x.Message}");
+                return false;
             }
         }
     }

@@ -81,6 +81,21 @@ namespace Client.AutoUpdater.Tests
         }
 
         [Fact]
+        public void Update_WhenBackupFails_KeepsInstalledFiles()
+        {
+            _zip = Zip(("version.txt", "2.0", false));
+            Directory.CreateDirectory(Path.Combine(_installationPath, "data"));
+            using var locked = new FileStream(Path.Combine(_installationPath, "data", "old.txt"), FileMode.Create, FileAccess.Write, FileShare.None);
+            StartClient();
+
+            var (updater, _) = StartUpdater();
+
+            Assert.True(updater.WaitForExit(60000));
+            Assert.Equal("1.0", File.ReadAllText(Path.Combine(_installationPath, "version.txt")));
+            Assert.Contains("BackUp failed", ReadLog());
+        }
+
+        [Fact]
         public void RollBack_WhenRestartedClientIsNotRunning_RestoresBackupAndRestartsClient()
         {
             _zip = Zip(("version.txt", "2.0", false), (ClientName, "#!/bin/sh\nexit 0\n", true));
