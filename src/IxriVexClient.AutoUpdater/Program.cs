@@ -288,7 +288,7 @@ namespace Client.AutoUpdater
             try
             {
                 Log.Debug("DownloadUpdateFile started");
-                var pltClient = new WebClient();
+                var webClient = new WebClient();
                 string filename = "update.zip";
                 if (_downloadUrl.LastIndexOf('/') > 0)
                 {
@@ -302,7 +302,7 @@ namespace Client.AutoUpdater
                     Directory.CreateDirectory(_installationPath + @"\upgrades\");
                 }
 
-                pltClient.DownloadFile(_downloadUrl, _downloadFilePath);
+                webClient.DownloadFile(_downloadUrl, _downloadFilePath);
                 if (File.Exists(_downloadFilePath))
                 {
                     Log.Debug("DownloadUpdateFile complete");
@@ -403,12 +403,12 @@ namespace Client.AutoUpdater
             {
                 Log.Debug("ReStartIxriVexProcess started");
 
-                Process plProc = new Process
+                Process ixriVexProcess = new Process
                 {
                     StartInfo = { FileName = _executablePath.Replace(".dll", ".exe"), UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = _installationPath, WindowStyle = ProcessWindowStyle.Hidden }
                 };
 
-                plProc.Start();
+                ixriVexProcess.Start();
                 Log.Debug("ReStartIxriVexProcess complete");
 
                 //Confirm the client is running for automatic rollback
