@@ -98,8 +98,7 @@ namespace Client.AutoUpdater
                     }
                 }
 
-                var levelSwitch = new LoggingLevelSwitch(LogEventLevel.Information);
-                levelSwitch.MinimumLevel = LogEventLevel.Error;
+                var levelSwitch = new LoggingLevelSwitch(LogEventLevel.Error);
 
                 if (!string.IsNullOrEmpty(_loglevel))
                 {
@@ -136,19 +135,19 @@ namespace Client.AutoUpdater
                 {
                     if (dirPath.EndsWith(@"\"))
                     {
-                        dirPath += ("autoupdate");
+                        dirPath += "autoupdate";
                     }
                     else
                     {
-                        dirPath += (@"\autoupdate");
+                        dirPath += @"\autoupdate";
                     }
                 }
 
                 Log.Logger = new LoggerConfiguration()
                     .MinimumLevel.ControlledBy(levelSwitch)
                     .WriteTo.File($@"{dirPath}\updatelog.txt",
-                        LogEventLevel.Verbose, "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
-                        null, 10000000L,
+                        outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
+                        fileSizeLimitBytes: 10000000L,
                         rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true, retainedFileCountLimit: 3)
                                     .CreateLogger();
 
