@@ -380,7 +380,7 @@ namespace Client.AutoUpdater
                 foreach (var process in Process.GetProcessesByName(_processName))
                 {
                     if (process.CloseMainWindow())
-                        process.WaitForExit((int)TimeSpan.FromSeconds(10).TotalMilliseconds);
+                        process.WaitForExit(TimeSpan.FromSeconds(10));
 
                     if (!process.HasExited)
                         process.Kill();
