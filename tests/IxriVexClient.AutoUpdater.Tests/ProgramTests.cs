@@ -39,10 +39,10 @@ namespace Client.AutoUpdater.Tests
 
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            int number = ((IPEndPoint)free.LocalEndpoint).Port;
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            _downloadUrl = $"http://127.0.0.1:{number}/update.zip";
-            _listener.Prefixes.Add($"http://127.0.0.1:{number}/");
+            _downloadUrl = $"http://127.0.0.1:{port}/update.zip";
+            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             _listener.Start();
             Task.Run(Serve);
         }
